@@ -1,22 +1,21 @@
 /*
  * Represents one hub zone as an HVAC device. The constructor fixes the model, the mode style and
- * the setpoint limits. bridgeRead copies each status object from the driver into the base-class
+ * the setpoint limits. ws copies each status object from the driver into the base-class
  * properties, and the send and set methods turn user requests into driver commands. Temperatures
  * are held twice: raw values in the hub's unit (heatApi, coolApi) and converted values in the
  * display unit, with TempFromApi and TempToApi converting between them. After a successful command
- * only the cached raw state changes; display values follow on the next bridgeRead.
+ * only the cached raw state changes; display values follow on the next ws.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Crestron.DeviceDrivers.SDK;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.BaseClass;
 
 namespace SOLNOTEC.Devices
 {
-	public class HeatmiserThermostat : CPLLCHVACDevice, IHeatmiserZone
+	public class HeatmiserThermostat : CPLLCHVACDevice, ICPLLCHeatmiserDevice
 	{
 		public const string cSchedule = "Schedule";
 		public const string cHold = "Hold";
@@ -105,7 +104,7 @@ namespace SOLNOTEC.Devices
 
 		public override string ToString()
 		{
-			return string.Format(@"{0} [{1}] mode={2} heat={3}/coo{4}l on {5}/floor={6} on {7} fan={8} standby={9} hold={10} heating={11} cooling={12} lowBattery={13} available={14}", base.ToString(), Name, currentMode, heatApi, coolApi, currentTemp, floorTemp, currentFanMode, standby, hold, heating, cooling, lowBattery, isAvailable);
+			return string.Format(@"{0} [{1}] mode={2} heat={3}/cool={4} temp={5}/floor={6} fan={7} standby={8} hold={9} heating={10} cooling={11} lowBattery={12} available={13}", base.ToString(), Name, currentMode, heatApi, coolApi, currentTemp, floorTemp, currentFanMode, standby, hold, heating, cooling, lowBattery, isAvailable);
 		}
 		
 		private static string getModel(int type)
@@ -166,14 +165,14 @@ namespace SOLNOTEC.Devices
 			return new JValue(double.Parse(amount.ToString("0.0########", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
 		}
 
-		void IHeatmiserZone.bridgeRead(string zone, JObject data)
+		void ICPLLCHeatmiserDevice.ws(string zone, JObject data)
 		{
-			onConsole?.Invoke(@"HeatmiserThermostat.bridgeRead(" + Name + @")");
+			onConsole?.Invoke(@"HeatmiserThermostat.ws(" + Name + @")");
 			setZone(zone);
 			Name = zone;
 			setApiCelsius(driver.isCelsius);
-			isAvailable = !SOLNOTECHeatmiser.boolOf(data, @"no_response", false);
-			setLowBattery(SOLNOTECHeatmiser.boolOf(data, @"battery_low", false));
+			isAvailable = !SOLNOTECHeatmiser.nodeflag(data, @"no_response", false);
+			setLowBattery(SOLNOTECHeatmiser.nodeflag(data, @"battery_low", false));
 			// The mode tables are built only by the first status that finds them empty, so
 			// supported_modes in later reads is not looked at.
 			if (modes.Count == 0)
@@ -181,21 +180,21 @@ namespace SOLNOTEC.Devices
 				modesFrom(data);
 			}
 			// When temperature is missing, the last raw heat setpoint is used as the reading.
-			currentTemp = Math.Round(TempFromApi(SOLNOTECHeatmiser.doubleOf(data, @"temperature", heatApi)), 1);
-			setHeatApi(SOLNOTECHeatmiser.doubleOf(data, @"thermostat_up", heatApi));
-			setCoolApi(SOLNOTECHeatmiser.doubleOf(data, @"thermostat_down", coolApi));
+			currentTemp = Math.Round(TempFromApi(SOLNOTECHeatmiser.nodenumber(data, @"temperature", heatApi)), 1);
+			setHeatApi(SOLNOTECHeatmiser.nodenumber(data, @"thermostat_up", heatApi));
+			setCoolApi(SOLNOTECHeatmiser.nodenumber(data, @"thermostat_down", coolApi));
 			heat.value = TempFromApi(heatApi);
 			cool.value = TempFromApi(coolApi);
-			var floor = SOLNOTECHeatmiser.doubleOf(data, @"floor_temperature", double.NaN);
+			var floor = SOLNOTECHeatmiser.nodenumber(data, @"floor_temperature", double.NaN);
 			// A floor reading that is missing or outside the open range -20 to 127 marks the zone
 			// as having no floor sensor and leaves floorTemp unchanged.
 			hasFloorTemp = !double.IsNaN(floor) && (floor > -20) && (floor < 127);
 			if (hasFloorTemp) floorTemp = Math.Round(TempFromApi(floor), 1);
-			setStandby(SOLNOTECHeatmiser.boolOf(data, @"hold_temp", false));
-			setHold(SOLNOTECHeatmiser.boolOf(data, @"hold_on", false));
-			setHeating(SOLNOTECHeatmiser.boolOf(data, @"heat_demand", false));
-			setCooling(SOLNOTECHeatmiser.boolOf(data, @"cool_demand", false));
-			setHcMode(SOLNOTECHeatmiser.stringOf(data, @"thermostat_run_mode", hcMode).ToUpperInvariant());
+			setStandby(SOLNOTECHeatmiser.nodeflag(data, @"hold_temp", false));
+			setHold(SOLNOTECHeatmiser.nodeflag(data, @"hold_on", false));
+			setHeating(SOLNOTECHeatmiser.nodeflag(data, @"heat_demand", false));
+			setCooling(SOLNOTECHeatmiser.nodeflag(data, @"cool_demand", false));
+			setHcMode(SOLNOTECHeatmiser.nodetext(data, @"thermostat_run_mode", hcMode).ToUpperInvariant());
 			// Standby overrides the run mode and shows as OFF; single-setpoint units otherwise
 			// always show AUTO. Example: a heat/cool unit reporting HEAT_ONLY shows HEAT-only, and
 			// one reporting HEAT shows AUTO.
@@ -208,7 +207,7 @@ namespace SOLNOTEC.Devices
 			auto.value = (currMode == @"COOL") ? cool.value : heat.value;
 			// Fan speed is tracked only for heat/cool units; a missing or unknown speed shows as
 			// LOW.
-			if (isHeatCool) currentFanMode = fanModeFrom(SOLNOTECHeatmiser.stringOf(data, @"fan_speed", @"LOW"));
+			if (isHeatCool) currentFanMode = fanModeFrom(SOLNOTECHeatmiser.nodetext(data, @"fan_speed", @"LOW"));
 			currentSmart = hold ? HeatmiserThermostat.cHold : HeatmiserThermostat.cSchedule;
 		}
 
@@ -267,7 +266,7 @@ namespace SOLNOTEC.Devices
 			if (!modes.TryGetValue(mode ?? string.Empty, out string temp)) return;
 			if (temp == @"HOLD")
 			{
-				if (driver.boolOfCommand(@"hold-on", Zone)) setStandby(true);
+				if (driver.wscommand(@"hold-on", Zone)) setStandby(true);
 			}
 			else
 			{
@@ -276,11 +275,11 @@ namespace SOLNOTEC.Devices
 				// so single-setpoint units only leave standby.
 				if (standby)
 				{
-					if (driver.boolOfCommand(@"hold-temp", Zone)) setStandby(false);
+					if (driver.wscommand(@"hold-temp", Zone)) setStandby(false);
 				}
 				if (isHeatCool)
 				{
-					if (driver.boolOfCommand(@"set_low_stats", (JToken)temp, Zone)) setHcMode(temp);
+					if (driver.wscommand(@"set_low_stats", (JToken)temp, Zone)) setHcMode(temp);
 				}
 			}
 		}
@@ -288,9 +287,9 @@ namespace SOLNOTEC.Devices
 		public override void sendFanCommand(string command)
 		{
 			onConsole?.Invoke(@"HeatmiserThermostat.sendFanCommand(" + Name + @"," + command + @")");
-			// Nothing is cached here; currentFanMode changes on the next bridgeRead.
+			// Nothing is cached here; currentFanMode changes on the next ws.
 			if (!fanModes.TryGetValue(command ?? string.Empty, out string temp)) return;
-			driver.boolOfCommand(@"set_fan_speed", new JValue(temp), Zone);
+			driver.wscommand(@"set_fan_speed", new JValue(temp), Zone);
 		}
 
 		public override void sendSmartCommand(string command)
@@ -309,15 +308,15 @@ namespace SOLNOTEC.Devices
 				["hold_minutes"] = new JValue(0),
 				["timezone_name"] = new JValue(@"Etc/UTC")
 			};
-			if (driver.boolOfCommand(@"set_floor_temp_override", (JToken)json, Zone)) setHold(hours > 0);
+			if (driver.wscommand(@"set_floor_temp_override", (JToken)json, Zone)) setHold(hours > 0);
 		}
 
 		public override void setHeatTemp(double temp)
 		{
 			onConsole?.Invoke(string.Format(@"HeatmiserThermostat.setHeatTemp({0},{1})", Name, temp));
-			// Only heatApi is cached on success; the next bridgeRead refreshes heat.value from it.
+			// Only heatApi is cached on success; the next ws refreshes heat.value from it.
 			double api = TempToApi(temp);
-			if (driver.boolOfCommand(@"thermostat_up", HeatmiserThermostat.TempToToken(api), Zone)) setHeatApi(api);
+			if (driver.wscommand(@"thermostat_up", HeatmiserThermostat.TempToToken(api), Zone)) setHeatApi(api);
 		}
 
 		public override void setCoolTemp(double temp)
@@ -325,7 +324,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke(string.Format(@"HeatmiserThermostat.setCoolTemp({0},{1})", Name, temp));
 			if (!isHeatCool) return;
 			double api = TempToApi(temp);
-			if (driver.boolOfCommand(@"thermostat_down", HeatmiserThermostat.TempToToken(api), Zone)) setCoolApi(api);
+			if (driver.wscommand(@"thermostat_down", HeatmiserThermostat.TempToToken(api), Zone)) setCoolApi(api);
 		}
 
 		public override void setAutoTemp(double temp)

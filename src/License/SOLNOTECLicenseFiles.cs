@@ -44,9 +44,9 @@ namespace SOLNOTEC.License
 			onConsole?.Invoke(@"SOLNOTECLicenseFiles.clearFolder(" + folder + @")");
 			try
 			{
-				// Deletes every name the ~* listing returns; a failed delete is reported by delete
+				// Deletes every entry the *~* listing returns; a failed delete is reported by delete
 				// itself, and the loop goes on.
-				foreach (string file in SOLNOTECFile.List(folder, @"~*"))
+				foreach (string file in SOLNOTECFile.List(folder, @"*~*"))
 				{
 					delete(folder, file);
 				}
@@ -261,7 +261,7 @@ namespace SOLNOTEC.License
 			List<SkuKey> result = new List<SkuKey>();
 			try
 			{
-				foreach (string file in SOLNOTECFile.List(folder, @"~*"))
+				foreach (string file in SOLNOTECFile.List(folder, @"*~*"))
 				{
 					result.Add(parse(file));
 				}
