@@ -50,6 +50,10 @@ namespace SOLNOTEC.Tests {
 			return condition();
 		}
 
+		bool Sent( string command ) {
+			return Until( () => { lock ( _commands ) return _commands.Contains( command ); } );
+		}
+
 		T Device<T>( string name ) where T : SOLNOTECBaseDevice {
 			return (T)_hub.Devices.Single( device => device.Name == name );
 		}
@@ -114,7 +118,7 @@ namespace SOLNOTEC.Tests {
 			plug.setOn();
 			Assert.True( Until( () => plug.isOn && _updated.Contains( plug ) ) );
 			Assert.True( plug.manual );
-			Assert.Contains( "{'heating_on':[\"Kid's Lamp\"]}", _commands );
+			Assert.True( Sent( "{'heating_on':[\"Kid's Lamp\"]}" ) );
 			plug.setOpen();
 			Assert.True( Until( () => !plug.isOn ) );
 			Assert.False( (bool)Zone( "Kid's Lamp" )["heating_on"] );
@@ -150,7 +154,7 @@ namespace SOLNOTEC.Tests {
 			var kitchen = Device<HeatmiserThermostat>( "Kitchen" );
 			kitchen.sendModeCommand( "COOL" );
 			Assert.True( Until( () => kitchen.currentMode == "COOL" ) );
-			Assert.Contains( "{'set_low_stats':['COOL',['Kitchen']]}", _commands );
+			Assert.True( Sent( "{'set_low_stats':['COOL',['Kitchen']]}" ) );
 			kitchen.sendModeCommand( "OFF" );
 			Assert.True( Until( () => kitchen.currentMode == "OFF" && !kitchen.isOn ) );
 			kitchen.sendModeCommand( "AUTO" );
@@ -162,10 +166,10 @@ namespace SOLNOTEC.Tests {
 			var lounge = Device<HeatmiserThermostat>( "Lounge" );
 			lounge.sendSmartCommand( HeatmiserThermostat.cHold );
 			Assert.True( Until( () => lounge.currentSmart == HeatmiserThermostat.cHold ) );
-			Assert.Contains( "{'set_floor_temp_override':[{temp:21,hold_hours:99,hold_minutes:0,timezone_name:'Etc/UTC'},['Lounge']]}", _commands );
+			Assert.True( Sent( "{'set_floor_temp_override':[{temp:21,hold_hours:99,hold_minutes:0,timezone_name:'Etc/UTC'},['Lounge']]}" ) );
 			lounge.sendSmartCommand( HeatmiserThermostat.cSchedule );
 			Assert.True( Until( () => lounge.currentSmart == HeatmiserThermostat.cSchedule ) );
-			Assert.DoesNotContain( _commands, command => command.Contains( "NOPE" ) );
+			lock ( _commands ) Assert.DoesNotContain( _commands, command => command.Contains( "NOPE" ) );
 		}
 
 		[Fact]
@@ -173,7 +177,7 @@ namespace SOLNOTEC.Tests {
 			Link();
 			var lounge = Device<HeatmiserThermostat>( "Lounge" );
 			lounge.setHeatTemp( 21.3 );
-			Assert.Contains( "{'thermostat_up':[21.5,['Lounge']]}", _commands );
+			Assert.True( Sent( "{'thermostat_up':[21.5,['Lounge']]}" ) );
 			Assert.True( Until( () => lounge.heat.value == 21.5 ) );
 			lounge.setCoolTemp( 25 );
 			Assert.Null( Zone( "Lounge" )["thermostat_down"] );
@@ -191,7 +195,7 @@ namespace SOLNOTEC.Tests {
 			_hub.Refresh();
 			Assert.True( Until( () => !_hub.isCelsius && lounge.heat.value == 21 ) );
 			lounge.setHeatTemp( 22 );
-			Assert.Equal( 72, (double)Zone( "Lounge" )["thermostat_up"] );
+			Assert.True( Until( () => (double)Zone( "Lounge" )["thermostat_up"] == 72 ) );
 		}
 
 		[Fact]
@@ -200,8 +204,7 @@ namespace SOLNOTEC.Tests {
 			_hub.Refresh();
 			Assert.True( Until( () => _hub.isOnline ) );
 			_standIn.Dispose();
-			Assert.True( Until( () => !_hub.isOnline ) );
-			Assert.All( _hub.Devices, device => Assert.False( device.isAvailable ) );
+			Assert.True( Until( () => !_hub.isOnline && _hub.Devices.All( device => !device.isAvailable ) ) );
 			_hub.Refresh();
 			Thread.Sleep( 1500 );
 			lock ( _updated ) Assert.Equal( 4, _updated.Count( device => !device.isAvailable ) );
