@@ -30,7 +30,11 @@ namespace Example {
 				hub.Link( args[0], args[1], port );
 				string line;
 				while ( ( line = Console.ReadLine() ) != null && line.Trim() != "quit" ) {
-					Console.WriteLine( Run( hub, line.Trim(), args, port ) );
+					try {
+						Console.WriteLine( Run( hub, line.Trim(), args, port ) );
+					} catch ( FormatException ) {
+						Console.WriteLine( "not a number in " + line );
+					}
 				}
 			}
 			return 0;

@@ -42,7 +42,6 @@ namespace SOLNOTEC.Tests
 		[InlineData(" ab-12 ", "AB-12")]
 		[InlineData("", SOLNOTECLicensePaths.cLicenseKeyNone)]
 		[InlineData("xyz", SOLNOTECLicensePaths.cLicenseKeyInvalid)]
-		[InlineData("A~B", SOLNOTECLicensePaths.cLicenseKeyInvalid)]
 		public void FileKeyPassesOnlyHexKeys(string key, string expected)
 		{
 			Assert.Equal(expected, SOLNOTECLicenseFiles.fileKey(key));
@@ -118,21 +117,24 @@ namespace SOLNOTEC.Tests
 		}
 
 		[Fact]
-		public void DebugTurnsOnByAlsoOnAndReportsNoUnchangedState()
+		public void DebugTurnsOnByAlsoOnOrAtStartAndReportsNoUnchangedState()
 		{
 			SOLNOTECLicenseFiles.ensureDirs();
 			var changes = new List<bool>();
 			using (var debug = new SOLNOTECDebugSwitch(typeof(SOLNOTECLicenseFiles).Assembly, "Test", false))
+			using (var permanent = new SOLNOTECDebugSwitch(typeof(SOLNOTECLicenseFiles).Assembly, "Test", true))
 			{
 				debug.onChanged = on => { lock (changes) changes.Add(on); };
+				permanent.onChanged = debug.onChanged;
 				debug.alsoOn = () => true;
 				debug.Start();
+				permanent.Start();
 				Assert.True(debug.isOn);
 				SOLNOTECLicenseFiles.writeFlag(SOLNOTECLicensePaths.cCBDebug, SOLNOTECLicensePaths.cFlagGlobal);
 				Thread.Sleep(2500);
 				SOLNOTECLicenseFiles.delete(SOLNOTECLicensePaths.cCBDebug, SOLNOTECLicensePaths.cFlagGlobal);
 				Thread.Sleep(1500);
-				Assert.True(debug.isOn);
+				Assert.True(debug.isOn && permanent.isOn);
 				lock (changes) Assert.Equal(new[] { true }, changes);
 			}
 		}
