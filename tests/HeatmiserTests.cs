@@ -186,6 +186,9 @@ namespace SOLNOTEC.Tests {
 			Assert.True( Until( () => kitchen.currentMode == "COOL" ) );
 			kitchen.setAutoTemp( 23.2 );
 			Assert.True( Until( () => kitchen.cool.value == 23 && kitchen.auto.value == 23 ) );
+			// In standby the auto setpoint still follows the cool run mode it is written to.
+			kitchen.sendModeCommand( "OFF" );
+			Assert.True( Until( () => kitchen.currentMode == "OFF" && kitchen.auto.value == 23 ) );
 			Assert.Equal( 20, (double)Zone( "Kitchen" )["thermostat_up"] );
 			// The hub turns to Fahrenheit while the thermostats keep showing Celsius.
 			lock ( _standIn.Config ) {

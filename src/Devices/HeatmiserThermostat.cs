@@ -202,9 +202,9 @@ namespace SOLNOTEC.Devices
 			acMode = (isHeatCool ? hcMode : @"HEAT");
 			isOn = !standby;
 			currentMode = currMode;
-			// The auto setpoint mirrors the cool value only while the mode shows COOL, the same
-			// case in which setAutoTemp writes the cool setpoint.
-			auto.value = (currMode == @"COOL") ? cool.value : heat.value;
+			// The auto setpoint mirrors the cool value while a heat/cool unit runs in COOL, even in
+			// standby, the same case in which setAutoTemp writes the cool setpoint.
+			auto.value = (isHeatCool && (hcMode == @"COOL")) ? cool.value : heat.value;
 			// Fan speed is tracked only for heat/cool units; a missing or unknown speed shows as
 			// LOW.
 			if (isHeatCool) currentFanMode = fanModeFrom(SOLNOTECHeatmiser.nodetext(data, @"fan_speed", @"LOW"));

@@ -771,7 +771,7 @@ namespace SOLNOTEC.Devices {
 			onConsole?.Invoke( "ws " + Name );
 			Zone = name;
 			Name = name;
-			isAvailable = !SOLNOTECHeatmiser.nodeflag( node, "is_sensor", false );
+			isAvailable = !SOLNOTECHeatmiser.nodeflag( node, "no_response", false );
 			lowBattery = SOLNOTECHeatmiser.nodeflag( node, "sensor_battery", false );
 			// The unit is copied from the hub on every poll, so it follows a change in the hub's
 			// setting.
