@@ -279,7 +279,7 @@ namespace SOLNOTEC.Devices
 				}
 				if (isHeatCool)
 				{
-					if (driver.wscommand(@"set_low_stats", (JToken)temp, Zone)) setHcMode(temp);
+					if (driver.wscommand(@"set_low_stats", temp, Zone)) setHcMode(temp);
 				}
 			}
 		}
@@ -308,7 +308,7 @@ namespace SOLNOTEC.Devices
 				["hold_minutes"] = new JValue(0),
 				["timezone_name"] = new JValue(@"Etc/UTC")
 			};
-			if (driver.wscommand(@"set_floor_temp_override", (JToken)json, Zone)) setHold(hours > 0);
+			if (driver.wscommand(@"set_floor_temp_override", json, Zone)) setHold(hours > 0);
 		}
 
 		public override void setHeatTemp(double temp)

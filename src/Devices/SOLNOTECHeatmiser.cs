@@ -28,7 +28,7 @@ namespace SOLNOTEC.Devices {
 		public const int cTimeout = 10;
 
 		string   _host = string.Empty;
-		int      _port = 4243;
+		int      _port = cPort;
 		string   _token = string.Empty;
 
 		bool     _celsius = true;
@@ -414,8 +414,8 @@ namespace SOLNOTEC.Devices {
 		internal bool wscommand( string command, JToken thingnodes, string nodevalues ) {
 			onConsole?.Invoke( $"wscommand {command} {thingnodes} {nodevalues}" );
 			JToken data = thingnodes == null ?
-				(JToken)new JArray( new JArray( nodevalues ) ) :
-				(JToken)new JArray( thingnodes, new JArray( nodevalues ) );
+				new JArray( new JArray( nodevalues ) ) :
+				new JArray( thingnodes, new JArray( nodevalues ) );
 			bool changed = wscommand( command, data );
 			Refresh();
 			return changed;
