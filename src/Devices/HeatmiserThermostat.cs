@@ -198,10 +198,9 @@ namespace SOLNOTEC.Devices
 			// Standby overrides the run mode and shows as OFF; single-setpoint units otherwise
 			// always show AUTO. Example: a heat/cool unit reporting HEAT_ONLY shows HEAT-only, and
 			// one reporting HEAT shows AUTO.
-			string currMode = (standby ? @"OFF" : (isHeatCool ? hcModeFrom(hcMode) : @"AUTO"));
+			currentMode = (standby ? @"OFF" : (isHeatCool ? hcModeFrom(hcMode) : @"AUTO"));
 			acMode = (isHeatCool ? hcMode : @"HEAT");
 			isOn = !standby;
-			currentMode = currMode;
 			// The auto setpoint mirrors the cool value while a heat/cool unit runs in COOL, even in
 			// standby, the same case in which setAutoTemp writes the cool setpoint.
 			auto.value = (isHeatCool && (hcMode == @"COOL")) ? cool.value : heat.value;
@@ -224,9 +223,9 @@ namespace SOLNOTEC.Devices
 			if (isHeatCool)
 			{
 				var supportedModes = (data[@"supported_modes"] as JArray)?.Select(x => x.ToString()).ToList();
-				if (check(@"INDEF", ref supportedModes)) modes.Add(@"COOL", @"COOL");
-				if (check(@"HEAT_ONLY", ref supportedModes)) modes.Add(@"HEAT-only", @"HEAT_ONLY");
-				if (check(@"COOL_ONLY", ref supportedModes)) modes.Add(@"COOL-only", @"COOL_ONLY");
+				if (check(@"INDEF", supportedModes)) modes.Add(@"COOL", @"COOL");
+				if (check(@"HEAT_ONLY", supportedModes)) modes.Add(@"HEAT-only", @"HEAT_ONLY");
+				if (check(@"COOL_ONLY", supportedModes)) modes.Add(@"COOL-only", @"COOL_ONLY");
 				fanModes.Add(@"LOW", @"LOW");
 				fanModes.Add(@"MEDIUM", @"MEDIUM");
 				fanModes.Add(@"HIGH", @"HIGH");
@@ -349,7 +348,7 @@ namespace SOLNOTEC.Devices
 		}
 
 		// True if the list is missing or empty, or contains the value
-		private static bool check(string value, ref List<string> list)
+		private static bool check(string value, List<string> list)
 		{
 			return (list == null || list.Count == 0 || list.Any(x => x == value));
 		}

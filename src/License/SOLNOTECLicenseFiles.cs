@@ -240,7 +240,7 @@ namespace SOLNOTEC.License
 			onConsole?.Invoke(@"SOLNOTECLicenseFiles.parse(" + name + @")");
 			string[] parts = (name ?? string.Empty).Split('~');
 			bool isEntry = ((parts.Length >= 2) && (parts.Length <= 5));
-			SkuKey result = new SkuKey
+			return new SkuKey
 			{
 				sku = isEntry ? parts[1] : name ?? string.Empty,
 				key = (isEntry && (parts[0] != SOLNOTECLicensePaths.cLicenseKeyNone) ? parts[0] : string.Empty),
@@ -249,7 +249,6 @@ namespace SOLNOTEC.License
 				bundle = ((isEntry && (parts.Length == 5)) ? parts[4] : string.Empty),
 				isEntry = isEntry,
 			};
-			return result;
 		}
 		
 		/// <summary>

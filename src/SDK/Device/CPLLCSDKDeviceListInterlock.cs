@@ -5,7 +5,6 @@
 using Crestron.SimplSharp;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Extension;
-using SOLNOTEC.SDK.Device;
 
 namespace SOLNOTEC.SDK.Device
     {
