@@ -107,7 +107,7 @@ namespace SOLNOTEC.Tests
 				Assert.False(debug.isOn);
 				Assert.Equal("1.0.0", debug.driverVersion);
 				SOLNOTECLicenseFiles.writeFlag(SOLNOTECLicensePaths.cCBDebug, "SOLNOTEC");
-				Assert.True(Until(() => debug.isOn));
+				Assert.True(Until(() => { lock (changes) return changes.Contains(true); }));
 				debug.Log("hello");
 				Assert.True(Until(() => logged.Any(line => line.EndsWith(") hello"))));
 				SOLNOTECLicenseFiles.delete(SOLNOTECLicensePaths.cCBDebug, "SOLNOTEC");
