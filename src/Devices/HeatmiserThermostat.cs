@@ -43,7 +43,7 @@ namespace SOLNOTEC.Devices
 		private double heatApiValue = 0;
 		private double coolApiValue = 0;
 
-		internal HeatmiserThermostat(SOLNOTECHeatmiser driver, string uid, string zone, int type, bool isCelsius, bool isT5)
+		internal HeatmiserThermostat(SOLNOTECHeatmiser driver, string uid, string zone, int type, bool isCelsius, bool halfDegrees)
 		{
 			this.driver = driver;
 			ID = uid;
@@ -60,9 +60,9 @@ namespace SOLNOTEC.Devices
 			// a single heat setpoint.
 			setIsHeatCool(type == 8 || type == 11);
 			useSingleSetPoint = !isHeatCool;
-			// Half-degree steps apply only to Celsius T5 hubs. The Fahrenheit limits are the
-			// Celsius ones converted: 5 °C is 41 °F and 35 °C is 95 °F.
-			double step = isCelsius ? (isT5 ? 0.5 : 1) : 1;
+			// Half-degree steps apply only to Celsius hubs that allow them. The Fahrenheit limits
+			// are the Celsius ones converted: 5 °C is 41 °F and 35 °C is 95 °F.
+			double step = isCelsius ? (halfDegrees ? 0.5 : 1) : 1;
 			double min = isCelsius ? 5 : 41;
 			double max = isCelsius ? 35 : 95;
 			heat.min = min;
@@ -238,9 +238,9 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// HEAT and any value not listed map to AUTO.
 		/// </summary>
-		private string hcModeFrom(string lib)
+		private string hcModeFrom(string hubMode)
 		{
-			switch (lib)
+			switch (hubMode)
 			{
 				case @"COOL": return @"COOL";
 				case @"HEAT_ONLY": return @"HEAT-only";
@@ -253,17 +253,17 @@ namespace SOLNOTEC.Devices
 		/// Reverse lookup by hub value; with no match the default pair has a null key, so LOW is
 		/// returned.
 		/// </summary>
-		private string fanModeFrom(string lib)
+		private string fanModeFrom(string hubFan)
 		{
-			return fanModes.FirstOrDefault(x => x.Value == lib).Key ?? @"LOW";
+			return fanModes.FirstOrDefault(x => x.Value == hubFan).Key ?? @"LOW";
 		}
 
 		public override void sendModeCommand(string mode)
 		{
 			onConsole?.Invoke(@"HeatmiserThermostat.sendModeCommand(" + Name + @"," + mode + @")");
 			// Null, and names missing from the mode table, are ignored without sending anything.
-			if (!modes.TryGetValue(mode ?? string.Empty, out string temp)) return;
-			if (temp == @"HOLD")
+			if (!modes.TryGetValue(mode ?? string.Empty, out string hubMode)) return;
+			if (hubMode == @"HOLD")
 			{
 				if (driver.wscommand(@"hold-on", Zone)) setStandby(true);
 			}
@@ -278,7 +278,7 @@ namespace SOLNOTEC.Devices
 				}
 				if (isHeatCool)
 				{
-					if (driver.wscommand(@"set_low_stats", temp, Zone)) setHcMode(temp);
+					if (driver.wscommand(@"set_low_stats", hubMode, Zone)) setHcMode(hubMode);
 				}
 			}
 		}
@@ -287,8 +287,8 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole?.Invoke(@"HeatmiserThermostat.sendFanCommand(" + Name + @"," + command + @")");
 			// Nothing is cached here; currentFanMode changes on the next ws.
-			if (!fanModes.TryGetValue(command ?? string.Empty, out string temp)) return;
-			driver.wscommand(@"set_fan_speed", new JValue(temp), Zone);
+			if (!fanModes.TryGetValue(command ?? string.Empty, out string hubFan)) return;
+			driver.wscommand(@"set_fan_speed", new JValue(hubFan), Zone);
 		}
 
 		public override void sendSmartCommand(string command)
